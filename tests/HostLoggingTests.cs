@@ -121,7 +121,6 @@ public sealed class HostLoggingTests : IDisposable
             host.Services.GetRequiredService<ILogger<HostLoggingTests>>().LogInformation("Sent to the collector");
         }
 
-        Log.CloseAndFlush();
         var request = await collector.Request.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.StartsWith("POST /v1/logs HTTP/1.1", request);
         // The resource's attribute: key "service.name", then its AnyValue holding the string.
@@ -139,15 +138,15 @@ public sealed class HostLoggingTests : IDisposable
         string optelProtocol, string requestStart)
     {
         using var collector = new Collector();
-        SetExporter(endpointVariable, collector.Endpoint, "OPTEL_COLLECTOR_PROTOCOL", optelProtocol);
+        Environment.SetEnvironmentVariable(endpointVariable, collector.Endpoint);
         Environment.SetEnvironmentVariable("OTEL_EXPORTER_OTLP_PROTOCOL", otelProtocol);
+        Environment.SetEnvironmentVariable("OPTEL_COLLECTOR_PROTOCOL", optelProtocol);
 
         using (var host = BuildHost("svc"))
         {
             host.Services.GetRequiredService<ILogger<HostLoggingTests>>().LogInformation("Exported");
         }
 
-        Log.CloseAndFlush();
         Assert.StartsWith(requestStart, await collector.Request.WaitAsync(TimeSpan.FromSeconds(30)));
     }
 
