@@ -78,7 +78,7 @@ public class AuditLogger : IAuditLogger
             LogType.LogIn or LogType.AddUser or LogType.EditUser or LogType.AssignRole or LogType.DeleteUser =>
                 UserLog.CreateLog(UserLogHelper.GetActionBasedOnLogType(logType), user,
                     LogLevelExtensions.ToAuditLogLevel(logLevel)),
-            LogType.LogOut => LoginLog.CreateLog(user, LogLevelExtensions.ToAuditLogLevel(logLevel)),
+            LogType.LogOut => LogoutLog.CreateLog(user, LogLevelExtensions.ToAuditLogLevel(logLevel)),
             LogType.SessionTimeout => LogoutLog.CreateLog(user, LogLevelExtensions.ToAuditLogLevel(logLevel)),
             LogType.SmtpServerChanged => SmtpLog.CreateLog(SmtpLogAction.SettingsChanged, user,
                 LogLevelExtensions.ToAuditLogLevel(logLevel)),

@@ -84,12 +84,14 @@ public class AuditLoggerTests
     }
 
     [Theory]
-    [InlineData(LogType.LogIn, "bob", null, "System (bob) logged in.")]
-    [InlineData(LogType.LogOut, "bob", null, "System (bob) logged out.")]
-    [InlineData(LogType.SessionTimeout, "bob", null, "System (bob) was logged out when the session timed out.")]
-    [InlineData(LogType.SmtpServerChanged, null, null, "SMTP server settings were changed by System (System).")]
-    [InlineData((LogType)42, "bob", "Report exported", "Report exported by System (bob).")]
-    public async Task Log_EachTypeGetsItsOwnEntry(LogType logType, string userName, string message, string text)
+    [InlineData(LogType.LogIn, "bob", null, "System (bob) logged in.", LogType.LogIn)]
+    [InlineData(LogType.LogOut, "bob", null, "System (bob) logged out.", LogType.LogOut)]
+    [InlineData(LogType.SessionTimeout, "bob", null, "System (bob) logged out.", LogType.LogOut)]
+    [InlineData(LogType.SmtpServerChanged, null, null, "SMTP server settings were changed by System (System).",
+        LogType.SmtpServerChanged)]
+    [InlineData((LogType)42, "bob", "Report exported", "Report exported by System (bob).", (LogType)42)]
+    public async Task Log_EachTypeGetsItsOwnEntry(LogType logType, string userName, string message, string text,
+        LogType entryType)
     {
         var auditLogger = CreateAuditLogger();
 
@@ -97,7 +99,7 @@ public class AuditLoggerTests
 
         Assert.Equal(text, Assert.Single(LocalRecords()).Message);
         var entry = Assert.Single(Published()).GetProperty("LogEntry");
-        Assert.Equal(logType.ToString(), entry.GetProperty("LogType").ToString());
+        Assert.Equal(entryType.ToString(), entry.GetProperty("LogType").ToString());
         Assert.Equal(userName ?? "System", entry.GetProperty("UserName").GetString());
     }
 

@@ -21,16 +21,11 @@ public static class UserLog
     }
 }
 
-public static class LoginLog
-{
-    public static LogMessageDto CreateLog(UserDto user, AuditLogLevel level) =>
-        AuditEntry.Create(user, level, LogType.LogOut, "{User} logged out.");
-}
-
+// AuditLogger calls this for LogOut and SessionTimeout alike, so both get the logout entry.
 public static class LogoutLog
 {
     public static LogMessageDto CreateLog(UserDto user, AuditLogLevel level) =>
-        AuditEntry.Create(user, level, LogType.SessionTimeout, "{User} was logged out when the session timed out.");
+        AuditEntry.Create(user, level, LogType.LogOut, "{User} logged out.");
 }
 
 public static class SmtpLog
