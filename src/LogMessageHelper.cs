@@ -24,13 +24,13 @@ internal static class LogMessageHelper
         };
     }
 
-    private static LogTemplate GetTemplateAndDetails(UserDto user, string auditLevelMessage)
+    private static LogTemplate GetTemplateAndDetails(UserDto user, string message)
     {
         // The message becomes the template text, and a null message leaves just " by {User}.". The
         // single token fills {User}, e.g. "Admin (admin)".
         return new LogTemplate
         {
-            Template = auditLevelMessage + " by {User}.",
+            Template = message + " by {User}.",
             Tokens = new object[]
             {
                 $"{user.FullName} ({user.UserName})"
