@@ -5,7 +5,7 @@ namespace Mddso.Common.Logging;
 
 /// <summary>
 /// Escaping control characters to prevent log injection attacks by enrichers, such as RequestPath.
-/// https://serilog.net/articles/cwe117-log-injection.html#when-j-supports-plain-opti.
+/// https://serilog.net/articles/cwe117-log-injection.html
 /// </summary>
 internal sealed partial class MddsoProtectAgainstLogInjectionEnricher : Serilog.Core.ILogEventEnricher
 {
